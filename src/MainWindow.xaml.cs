@@ -191,6 +191,11 @@ namespace GlassmorphismLogin
 
         private void MainFrame_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (e.OriginalSource != MainFrame) return;
+
+            _frameDragStart = e.GetPosition(this);
+            MainFrame.CaptureMouse();
+            e.Handled = true;
         }
 
         private void MainFrame_PreviewMouseMove(object sender, MouseEventArgs e)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GlassmorphismLogin
+{
+    public partial class App : Application
+    {
+    }
+}
