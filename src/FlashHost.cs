@@ -36,9 +36,6 @@ namespace GlassmorphismLogin
         static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint processId);
 
         [DllImport("user32.dll")]
-        static extern bool IsWindowVisible(IntPtr hwnd);
-
-        [DllImport("user32.dll")]
         static extern bool GetClientRect(IntPtr hwnd, out RECT rect);
 
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
@@ -72,14 +69,17 @@ namespace GlassmorphismLogin
         [DllImport("InputGuard.dll", CallingConvention = CallingConvention.StdCall)]
         static extern void StartGuard(IntPtr hwnd);
 
-        /// <summary>Cửa sổ cấp cao nhất đang hiện của tiến trình, hoặc IntPtr.Zero khi chưa có.</summary>
+        /// <summary>
+        /// Cửa sổ cấp cao nhất có thanh tiêu đề (WS_CAPTION) của tiến trình, hiện hay ẩn
+        /// (GameWindow chạy projector ẩn), hoặc IntPtr.Zero khi chưa có.
+        /// </summary>
         public static IntPtr FindProjectorWindow(int pid)
         {
             IntPtr found = IntPtr.Zero;
             EnumWindows((hwnd, _) =>
             {
                 GetWindowThreadProcessId(hwnd, out uint owner);
-                if (owner != pid || !IsWindowVisible(hwnd)) return true;
+                if (owner != pid || (GetWindowLong(hwnd, GWL_STYLE) & WS_CAPTION) != WS_CAPTION) return true;
                 found = hwnd;
                 return false;
             }, IntPtr.Zero);
@@ -101,8 +101,8 @@ namespace GlassmorphismLogin
             _flash = hwnd;
             int style = GetWindowLong(hwnd, GWL_STYLE);
             style &= ~(WS_POPUP | WS_CAPTION | WS_THICKFRAME | WS_SYSMENU | WS_MINIMIZEBOX | WS_MAXIMIZEBOX);
+            SetMenu(hwnd, IntPtr.Zero);   // trước WS_CHILD: Windows không đổi menu của cửa sổ con
             SetWindowLong(hwnd, GWL_STYLE, style | WS_CHILD);
-            SetMenu(hwnd, IntPtr.Zero);
             SetParent(hwnd, _container);
             FillContainer();
             ShowWindow(hwnd, SW_SHOW);
