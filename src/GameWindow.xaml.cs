@@ -511,10 +511,13 @@ namespace GlassmorphismLogin
                 await Task.Delay(30);
             }
 
-            // No window appeared in time. The process is killed so it does not run on unseen.
+            // No window appeared in time. The process is killed so it does not run on unseen, and
+            // let go like a restart does so its Exited handler leaves the error on screen.
             if (hwnd == IntPtr.Zero)
             {
                 StopFlash();
+                _flash.Dispose();
+                _flash = null;
                 ShowGameError("Flash Player không phản hồi. Hãy thử vào lại game.");
                 return;
             }

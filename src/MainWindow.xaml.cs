@@ -8,6 +8,8 @@ using System.Diagnostics;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
@@ -80,9 +82,10 @@ namespace GlassmorphismLogin
                 var first = store.Accounts[0];
                 txtLogUsername.Text = first.Username;
                 tbLogUsernameWatermark.Visibility = Visibility.Collapsed;
-                if (!string.IsNullOrEmpty(first.Password))
+                string password = UnprotectPassword(first.Password);
+                if (!string.IsNullOrEmpty(password))
                 {
-                    txtLogPassword.Password = first.Password;
+                    txtLogPassword.Password = password;
                     tbLogPasswordWatermark.Visibility = Visibility.Collapsed;
                 }
                 chkRememberMe.IsChecked = true;
@@ -103,11 +106,22 @@ namespace GlassmorphismLogin
                     if (existing != null) store = existing;
                 }
                 store.Accounts.RemoveAll(a => a.Username == username);
-                store.Accounts.Insert(0, new AccountEntry { Username = username, Password = password });
+                store.Accounts.Insert(0, new AccountEntry { Username = username, Password = ProtectPassword(password) });
                 File.WriteAllText(SavedAccountPath, JsonSerializer.Serialize(store));
                 RefreshSavedAccountsUI(store.Accounts);
             }
             catch { }
+        }
+
+        // Mật khẩu ghi nhớ được mã hóa DPAPI theo người dùng Windows hiện tại, không lưu dạng rõ.
+        private static string ProtectPassword(string password) =>
+            Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.CurrentUser));
+
+        // Tệp cũ còn mật khẩu dạng rõ (hoặc của người dùng khác) không giải mã được: chỉ điền tên đăng nhập.
+        private static string UnprotectPassword(string stored)
+        {
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser)); }
+            catch { return string.Empty; }
         }
 
         private void ClearSavedAccount()
@@ -156,8 +170,8 @@ namespace GlassmorphismLogin
             {
                 txtLogUsername.Text = selected.Username;
                 tbLogUsernameWatermark.Visibility = Visibility.Collapsed;
-                txtLogPassword.Password = selected.Password;
-                tbLogPasswordWatermark.Visibility = string.IsNullOrEmpty(selected.Password)
+                txtLogPassword.Password = UnprotectPassword(selected.Password);
+                tbLogPasswordWatermark.Visibility = string.IsNullOrEmpty(txtLogPassword.Password)
                     ? Visibility.Visible : Visibility.Collapsed;
                 popAccounts.IsOpen = false;
                 lstSavedAccounts.SelectedItem = null;
@@ -841,6 +855,7 @@ namespace GlassmorphismLogin
                 {
                     AnimateFrameHeight(520);
                     UserPanel.Visibility = Visibility.Collapsed;
+                    pnlConfig2FA.Visibility = Visibility.Collapsed;
                     pnlVerifyEmailOTP.Visibility = Visibility.Visible;
                     txtVerifyOTP.Clear();
                     txtVerifyOTP.Focus();
@@ -1090,7 +1105,6 @@ namespace GlassmorphismLogin
                 _isUpdatingToggles = true;
                 toggleEmailVerify.IsChecked = false;
                 _isUpdatingToggles = false;
-                pnlConfig2FA.Visibility = Visibility.Collapsed;
                 VerifyEmail_Click(null, null);
                 return;
             }
