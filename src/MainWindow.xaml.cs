@@ -322,7 +322,7 @@ namespace GlassmorphismLogin
                 var loginData = new { username = username, password = password };
 
                 MainFrame.IsEnabled = false; // Khóa tương tác UI
-                var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/login-panel", loginData);
+                var response = await client.PostAsJsonAsync(Host + "/api/launchernew/login-panel", loginData);
                 string jsonResult = await response.Content.ReadAsStringAsync();
 
                 var loginResponse = JsonSerializer.Deserialize<LoginResponse>(jsonResult);
@@ -446,7 +446,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
 
                 var registerRequest = new { username = username, email = email, phone = phone, password = password, repassword = confirmPassword };
-                using var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/register", registerRequest);
+                using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/register", registerRequest);
 
                 string resultMsg = await response.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
@@ -597,7 +597,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
 
                 var reqData = new { current_password = oldPass, new_password = newPass, re_new_password = confirmNewPass };
-                using var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/changePassword", reqData);
+                using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/changePassword", reqData);
                 string jsonResult = await response.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var apiRes = System.Text.Json.JsonSerializer.Deserialize<ApiResponse>(jsonResult, jsonOptions);
@@ -698,7 +698,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
 
-                using var res = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/changeEmail", new { new_email = newEmail });
+                using var res = await client.PostAsJsonAsync(Host + "/api/launchernew/changeEmail", new { new_email = newEmail });
                 string jsonResult = await res.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var apiRes = System.Text.Json.JsonSerializer.Deserialize<ApiResponse>(jsonResult, jsonOptions);
@@ -796,7 +796,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
 
-                using var res = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/changePhone", new { new_phone = newPhone });
+                using var res = await client.PostAsJsonAsync(Host + "/api/launchernew/changePhone", new { new_phone = newPhone });
                 string jsonResult = await res.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var apiRes = System.Text.Json.JsonSerializer.Deserialize<ApiResponse>(jsonResult, jsonOptions);
@@ -846,7 +846,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
 
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/send-verify-email", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/send-verify-email", null);
                 string jsonResult = await response.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var apiRes = System.Text.Json.JsonSerializer.Deserialize<ApiResponse>(jsonResult, jsonOptions);
@@ -893,7 +893,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
 
-                using var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/submit-verify-otp", new { otp = otp });
+                using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/submit-verify-otp", new { otp = otp });
                 string jsonResult = await response.Content.ReadAsStringAsync();
                 var jsonOptions = new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var apiRes = System.Text.Json.JsonSerializer.Deserialize<ApiResponse>(jsonResult, jsonOptions);
@@ -965,7 +965,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/active2fa", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/active2fa", null);
                 string json = await response.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<ApiResponse>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (res != null && res.Status)
@@ -1003,7 +1003,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/deactive2fa", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/deactive2fa", null);
                 string json = await response.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<ApiResponse>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (res != null && res.Status)
@@ -1042,8 +1042,8 @@ namespace GlassmorphismLogin
                 return;
             }
             string endpoint = _tfaOTPMode == "activate"
-                ? "https://game.example/" + "/api/launchernew/validate2fa"
-                : "https://game.example/" + "/api/launchernew/validatedeactive2fa";
+                ? Host + "/api/launchernew/validate2fa"
+                : Host + "/api/launchernew/validatedeactive2fa";
 
             var btn = sender as Button;
             btn.IsEnabled = false;
@@ -1134,7 +1134,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/unverify-email", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/unverify-email", null);
                 string json = await response.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<ApiResponse>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (res != null && res.Status)
@@ -1204,7 +1204,7 @@ namespace GlassmorphismLogin
             {
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
-                using var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/forgot-otp", new { username = username });
+                using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/forgot-otp", new { username = username });
                 string json = await response.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<ApiResponse>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (res != null && res.Status)
@@ -1259,7 +1259,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 var req = new { username = _forgotPassUsername, otp = otp, password = newPass, password_confirmation = confirmPass };
-                using var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/reset-password", req);
+                using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/reset-password", req);
                 string json = await response.Content.ReadAsStringAsync();
                 var res = JsonSerializer.Deserialize<ApiResponse>(json, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 if (res != null && res.Status)
@@ -1317,7 +1317,7 @@ namespace GlassmorphismLogin
             {
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/serverlist", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/serverlist", null);
                 string json = await response.Content.ReadAsStringAsync();
                 var result = JsonSerializer.Deserialize<ServerListResponse>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -1522,7 +1522,7 @@ namespace GlassmorphismLogin
             client.DefaultRequestHeaders.Clear();
             client.DefaultRequestHeaders.Add("Accept", "application/json");
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
-            var response = await client.PostAsJsonAsync("https://game.example/" + "/api/launchernew/get-flashvars",
+            var response = await client.PostAsJsonAsync(Host + "/api/launchernew/get-flashvars",
                 new { server_id = server.Id });
             using var _ = response;
             string json = await response.Content.ReadAsStringAsync();
@@ -1532,7 +1532,7 @@ namespace GlassmorphismLogin
             if (result == null || !result.Success)
                 return (null, null, result?.Message ?? "Không thể lấy thông tin vào game!");
 
-            string url = "https://game.example/" + "/flash/Loading.swf"
+            string url = Host + "/flash/Loading.swf"
                 + "?user=" + Uri.EscapeDataString(result.User ?? "")
                 + "&key=" + Uri.EscapeDataString(result.Key ?? "")
                 + "&config=" + Uri.EscapeDataString(result.Config ?? "")
@@ -1551,7 +1551,7 @@ namespace GlassmorphismLogin
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
                 using var _ = await client.PostAsJsonAsync(
-                    "https://game.example/" + "/api/launchernew/report-detect",
+                    Host + "/api/launchernew/report-detect",
                     new { server_id = server.Id, tools = tools });
             }
             catch { } // best-effort
@@ -1598,7 +1598,7 @@ namespace GlassmorphismLogin
             {
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Accept", "application/json");
-                using var response = await client.PostAsync("https://game.example/" + "/api/launchernew/serverlist", null);
+                using var response = await client.PostAsync(Host + "/api/launchernew/serverlist", null);
                 string json = await response.Content.ReadAsStringAsync();
                 var result = JsonSerializer.Deserialize<ServerListResponse>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -1888,7 +1888,7 @@ namespace GlassmorphismLogin
             {
                 using var http = new HttpClient();
                 var req = new { version = AppVersion, platform = "windows" };
-                using var resp = await http.PostAsJsonAsync("https://game.example/" + "/api/launchernew/checkversion", req);
+                using var resp = await http.PostAsJsonAsync(Host + "/api/launchernew/checkversion", req);
                 string json = await resp.Content.ReadAsStringAsync();
                 var result = System.Text.Json.JsonSerializer.Deserialize<VersionCheckResponse>(json,
                     new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
