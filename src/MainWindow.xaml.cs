@@ -1439,14 +1439,13 @@ namespace GlassmorphismLogin
 
             try
             {
-                var gameUrl = await RequestGameUrlAsync(server);
-                var (gameUrlParam, gameTitle, errorMsg) = gameUrl;
+                var (gameUrl, gameTitle, errorMsg) = await RequestGameUrlAsync(server);
 
-                if (gameUrlParam != null)
+                if (gameUrl != null)
                 {
                     var (flashPath, useDebug) = ResolveFlashPlayer();
                     var gameWindow = new GameWindow(
-                        gameUrlParam,
+                        gameUrl,
                         async () =>
                         {
                             try
@@ -1522,9 +1521,8 @@ namespace GlassmorphismLogin
             client.DefaultRequestHeaders.Clear();
             client.DefaultRequestHeaders.Add("Accept", "application/json");
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _currentToken);
-            var response = await client.PostAsJsonAsync(Host + "/api/launchernew/get-flashvars",
+            using var response = await client.PostAsJsonAsync(Host + "/api/launchernew/get-flashvars",
                 new { server_id = server.Id });
-            using var _ = response;
             string json = await response.Content.ReadAsStringAsync();
             var result = JsonSerializer.Deserialize<FlashVarsResponse>(json,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
